@@ -78,9 +78,10 @@ namespace toolboxmgr
             try
             {
                 // The name of a new temp file, such as tmpXXXX, is reused as the project name and
-                // as the folder under %TEMP%.
+                // as the folder under %TEMP%. The empty file itself is deleted.
                 string newFileName = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetTempFileName());
                 string tmpLocation = string.Format(@"{0}{1}", System.IO.Path.GetTempPath(), newFileName);
+                File.Delete(tmpLocation + ".tmp");
 
                 EnvDTE80.Solution2 soln = designTimeEnvironment.Solution as EnvDTE80.Solution2;
                 string tmpltName = soln.GetProjectTemplate("WindowsApplication.zip", "CSharp");
@@ -110,7 +111,7 @@ namespace toolboxmgr
 
                 foreach (ToolBoxTab tab in tbxObj.ToolBoxTabs) { if (tab.Name == toolboxTabName) { tab.Activate(); tab.Delete(); break; } }
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "ToolBox Manager: Failed to remove toolbox items."); }
         }
 
         public void Initialize() { IOleMessageFilter oldFilter; CoRegisterMessageFilter(this, out oldFilter); }

@@ -72,7 +72,7 @@ namespace toolboxmgr.Tests
             Assert.Equal(new[] { "toolboxmgr", "xunit.assert" }, tab.Items);
             var project = ide.Projects.Single();
             Assert.Equal(Path.GetTempPath() + project.Key, project.Value);
-            Assert.True(File.Exists(project.Value + ".tmp"));
+            Assert.False(File.Exists(project.Value + ".tmp"));
             program.Dispose();
             Assert.Empty(ide.Projects);
             Assert.False(ide.Saved);
