@@ -88,7 +88,7 @@ namespace toolboxmgr
                 // Dispose closes this temporary solution without saving.
                 soln.AddFromTemplate(tmpltName, tmpLocation, newFileName, false);
 
-                Window tbx = designTimeEnvironment.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                Window tbx = designTimeEnvironment.Windows.Item(Constants.vsWindowKindToolbox);
                 ToolBox tbxObj = (ToolBox)tbx.Object;
 
                 // An earlier tab with this name is deleted so a reinstall replaces it. The loop
@@ -106,7 +106,7 @@ namespace toolboxmgr
         {
             try
             {
-                Window tbx = designTimeEnvironment.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                Window tbx = designTimeEnvironment.Windows.Item(Constants.vsWindowKindToolbox);
                 ToolBox tbxObj = (ToolBox)tbx.Object;
 
                 foreach (ToolBoxTab tab in tbxObj.ToolBoxTabs) { if (tab.Name == toolboxTabName) { tab.Activate(); tab.Delete(); break; } }

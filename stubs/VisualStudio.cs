@@ -15,7 +15,6 @@ namespace toolboxmgr.Tests
     {
         public class Tab { public string Name; public List<string> Items = new List<string>(); public EnvDTE.ToolBoxTab Object; }
 
-        public const string ToolboxKind = "{B1E99781-AB81-11D0-B683-00AA00A3EE26}";
         public readonly List<Tab> Tabs = new List<Tab>();
         public Tab ActiveTab;
         /// <summary>The solution's projects, by name, with their destination folders.</summary>
@@ -41,7 +40,7 @@ namespace toolboxmgr.Tests
             var window = Automation.Of<EnvDTE.Window>(new Members { ["get_Object"] = a => toolbox });
             var windows = Automation.Of<EnvDTE.Windows>(new Members
             {
-                ["Item"] = a => (string)a[0] == ToolboxKind ? window : throw new ArgumentException("No window of kind " + a[0]),
+                ["Item"] = a => (string)a[0] == EnvDTE.Constants.vsWindowKindToolbox ? window : throw new ArgumentException("No window of kind " + a[0]),
             });
             DTE = Automation.Of<EnvDTE.DTE>(new Members { ["get_Solution"] = a => solution, ["get_Windows"] = a => windows });
         }
