@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using EnvDTE;
-using EnvDTE80;
 
 namespace toolboxmgr
 {
