@@ -135,7 +135,7 @@ namespace toolboxmgr
         /// Reject type 2 means the IDE is busy and asks to retry later, so the call is retried
         /// after 50 ms. Any other rejection returns -1, which cancels the call.
         /// </summary>
-        public int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType) { if (dwRejectType == 2) return 50; return -1; /*SERVERCALL_RETRYLATER*/ }
+        public int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType) { if (dwRejectType == 2 /*SERVERCALL_RETRYLATER*/) return 50; return -1; }
         public int MessagePending(IntPtr hTaskCallee, int dwTickCount, int dwPendingType) { return 2; /*PENDINGMSG_WAITDEFPROCESS*/ }
         #endregion
     }
